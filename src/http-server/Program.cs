@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml;
+using System.Reflection;
+using System.Threading;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace msgrConfigServer
+{
+	class Program
+	{
+		static TcpListener listener;
+		static NotifyIcon aWayToCloseMe;
+		
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			short port = 80;
+			if(args.Length > 0)
+			{
+				port = short.Parse(args[0]);
+			}
+						
+			MenuItem icoExit = new MenuItem();
+			icoExit.Index = 0;
+			icoExit.Text = "S&top service";
+			icoExit.Click += new EventHandler(quit);
+			
+			ContextMenu rightMeOnClick = new ContextMenu();
+			rightMeOnClick.MenuItems.Add(icoExit);
+			
+			// Initialice the system tray icon
+			aWayToCloseMe = new NotifyIcon();
+			aWayToCloseMe.Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
+			aWayToCloseMe.ContextMenu = rightMeOnClick;
+			aWayToCloseMe.Text = "Messenger Config Server is running";
+			aWayToCloseMe.Visible = true;
+			
+			listener = new TcpListener(IPAddress.Parse("127.0.0.1"), port);
+			Thread serviceThr = new Thread(new ThreadStart(httpService));
+			serviceThr.Start();
+		}
+		
+		private static void httpService()
+		{
+			// Start listening on the configured port
+			listener.Start();
+			
+			try
+			{
+				while(true)
+				{
+					//Get Client connection
+					TcpClient client = listener.AcceptTcpClient();
+					
+					//Read Stream of info
+					byte[] Receive = new byte[10 * 1024];
+					NetworkStream clientStream = client.GetStream();
+					int bytesRead = clientStream.Read(Receive, 0, Receive.Length);
+					string clientReq = Encoding.UTF8.GetString(Receive, 0, bytesRead);
+					bool isPlain = !clientReq.StartsWith("POST", StringComparison.Ordinal);
+					Console.WriteLine("Got Request:\r\n" + clientReq);
+			
+					// Load Config
+					XmlDocument doc = new XmlDocument();
+					doc.XmlResolver = null;
+					doc.Load("MsgrConfig.xml");
+					string respbody = isPlain ? @"<?xml version=""1.0"" encoding=""utf-8""?> " + doc.OuterXml : @"<?xml version=""1.0"" encoding=""utf-8"" ?> <soap:Envelope xmlns:soap=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><soap:Body><GetClientConfigResponse xmlns=""http://www.msn.com/webservices/Messenger/Client""><GetClientConfigResult><![CDATA[" + doc.OuterXml + @"]]></GetClientConfigResult></GetClientConfigResponse></soap:Body></soap:Envelope>";
+					
+					// Set HTTP Response Info
+					byte [] sendData = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK" + Environment.NewLine +
+						"Content-Length: " + (respbody.Length + 4) + Environment.NewLine +
+						 "Content-Type: text/xml;charset=UTF-8" + Environment.NewLine +
+						 "Connection: close" + Environment.NewLine + Environment.NewLine + respbody + Environment.NewLine + Environment.NewLine);
+			
+					// And send body to client
+					clientStream.Write(sendData, 0, sendData.Length);
+					Thread.Sleep(1000);
+				}
+			}
+			catch (Exception ex)
+			{ 
+				MessageBox.Show(ex.Message, "Messenger Config Server Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			finally
+			{
+				// Remove System tray icon
+				quit(null, null);
+			}
+		}
+		
+		// Method for close icon and listener, triggered by quit (right click)	
+		private static void quit(Object Sender, EventArgs e)
+		{
+			aWayToCloseMe.Visible = false;
+			listener.Stop();			
+			System.Environment.Exit( 0 );
+		}
+	}
+}
