@@ -15,6 +15,7 @@ namespace msgrConfigServer
 	{
 		static TcpListener listener;
 		static NotifyIcon aWayToCloseMe;
+		static SynchronizationContext iconThread;
 		
 		[STAThread]
 		public static void Main(string[] args)
@@ -39,10 +40,12 @@ namespace msgrConfigServer
 			aWayToCloseMe.ContextMenu = rightMeOnClick;
 			aWayToCloseMe.Text = "Messenger Config Server is running";
 			aWayToCloseMe.Visible = true;
+			iconThread = new WindowsFormsSynchronizationContext();
 			
 			listener = new TcpListener(IPAddress.Parse("127.0.0.1"), port);
 			Thread serviceThr = new Thread(new ThreadStart(httpService));
 			serviceThr.Start();
+			Application.Run();
 		}
 		
 		private static void httpService()
@@ -72,10 +75,10 @@ namespace msgrConfigServer
 					string respbody = isPlain ? @"<?xml version=""1.0"" encoding=""utf-8""?> " + doc.OuterXml : @"<?xml version=""1.0"" encoding=""utf-8"" ?> <soap:Envelope xmlns:soap=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><soap:Body><GetClientConfigResponse xmlns=""http://www.msn.com/webservices/Messenger/Client""><GetClientConfigResult><![CDATA[" + doc.OuterXml + @"]]></GetClientConfigResult></GetClientConfigResponse></soap:Body></soap:Envelope>";
 					
 					// Set HTTP Response Info
-					byte [] sendData = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK" + Environment.NewLine +
-						"Content-Length: " + (respbody.Length + 4) + Environment.NewLine +
-						 "Content-Type: text/xml;charset=UTF-8" + Environment.NewLine +
-						 "Connection: close" + Environment.NewLine + Environment.NewLine + respbody + Environment.NewLine + Environment.NewLine);
+					byte [] sendData = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\n" +
+						"Content-Length: " + (respbody.Length + 4) + "\r\n" +
+						 "Content-Type: text/xml;charset=UTF-8\r\n" +
+						 "Connection: close\r\n\r\n" + respbody + "\r\n\r\n");
 			
 					// And send body to client
 					clientStream.Write(sendData, 0, sendData.Length);
@@ -88,8 +91,8 @@ namespace msgrConfigServer
 			}
 			finally
 			{
-				// Remove System tray icon
-				quit(null, null);
+				// Remove System tray icon, on the thread that owns it
+				iconThread.Send(delegate { quit(null, null); }, null);
 			}
 		}
 		
