@@ -63,7 +63,7 @@ namespace msgrConfigServer
 					//Read Stream of info
 					byte[] Receive = new byte[10 * 1024];
 					NetworkStream clientStream = client.GetStream();
-					int bytesRead = clientStream.Read(Receive, 0, Receive.Length);
+					int bytesRead = client.Client.Receive(Receive, 0, Receive.Length, SocketFlags.None, out SocketError clientError);
 					string clientReq = Encoding.UTF8.GetString(Receive, 0, bytesRead);
 					bool isPlain = !clientReq.StartsWith("POST", StringComparison.Ordinal);
 					Console.WriteLine("Got Request:\r\n" + clientReq);
@@ -76,13 +76,14 @@ namespace msgrConfigServer
 					
 					// Set HTTP Response Info
 					byte [] sendData = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\n" +
-						"Content-Length: " + (respbody.Length + 4) + "\r\n" +
+						"Content-Length: " + (Encoding.UTF8.GetByteCount(respbody) + 4) + "\r\n" +
 						 "Content-Type: text/xml;charset=UTF-8\r\n" +
 						 "Connection: close\r\n\r\n" + respbody + "\r\n\r\n");
 			
 					// And send body to client
-					clientStream.Write(sendData, 0, sendData.Length);
+					client.Client.Send(sendData, 0, sendData.Length, SocketFlags.None, out clientError);
 					Thread.Sleep(1000);
+					client.Close();
 				}
 			}
 			catch (Exception ex)
