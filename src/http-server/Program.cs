@@ -62,7 +62,6 @@ namespace msgrConfigServer
 					
 					//Read Stream of info
 					byte[] Receive = new byte[10 * 1024];
-					NetworkStream clientStream = client.GetStream();
 					int bytesRead = client.Client.Receive(Receive, 0, Receive.Length, SocketFlags.None, out SocketError clientError);
 					string clientReq = Encoding.UTF8.GetString(Receive, 0, bytesRead);
 					bool isPlain = !clientReq.StartsWith("POST", StringComparison.Ordinal);
