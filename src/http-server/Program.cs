@@ -62,7 +62,7 @@ namespace msgrConfigServer
 					
 					//Read Stream of info
 					byte[] Receive = new byte[10 * 1024];
-					int bytesRead = client.Client.Receive(Receive, 0, Receive.Length, SocketFlags.None, out SocketError clientError);
+					int bytesRead = client.Client.Receive(Receive, 0, Receive.Length, SocketFlags.None, out _);
 					string clientReq = Encoding.UTF8.GetString(Receive, 0, bytesRead);
 					bool isPlain = !clientReq.StartsWith("POST", StringComparison.Ordinal);
 					Console.WriteLine("Got Request:\r\n" + clientReq);
@@ -80,7 +80,7 @@ namespace msgrConfigServer
 						 "Connection: close\r\n\r\n" + respbody + "\r\n\r\n");
 			
 					// And send body to client
-					client.Client.Send(sendData, 0, sendData.Length, SocketFlags.None, out clientError);
+					client.Client.Send(sendData, 0, sendData.Length, SocketFlags.None, out _);
 					Thread.Sleep(1000);
 					client.Close();
 				}
